@@ -316,7 +316,7 @@ public static class Engine {
    new { uid = "org.lwjgl3", version = "3.3.3", important = true, dependencyOnly = true },
    new { uid = "net.minecraft", version = game.minecraft, important = true },
    new { uid = "net.fabricmc.intermediary", version = game.minecraft, important = true, dependencyOnly = true },
-   new { uid = "net.fabricmc.fabric-loader", cachedVersion = game.loader_version }
+   new { uid = "net.fabricmc.fabric-loader", version = game.loader_version }
   }};
   File.WriteAllText(path, Json.Serialize(pack), Utf8NoBom);
  }

@@ -97,7 +97,9 @@ namespace Garlebex
                 {
                     if (hs != null)
                     {
-                        heroImage = Image.FromStream(hs);
+                        // An image from Image.FromStream needs its stream for as long as it lives,
+                        // so a copy that does not is kept and the stream can be closed.
+                        using (Image loaded = Image.FromStream(hs)) heroImage = new Bitmap(loaded);
                     }
                 }
             }
@@ -155,7 +157,11 @@ namespace Garlebex
             perfBtn.AccentBorder = Color.FromArgb(145, 114, 24);
             perfBtn.Radius = 7;
             perfBtn.Font = new Font("Segoe UI", 8.8F, FontStyle.Bold);
-            perfBtn.Click += delegate { OpenPerfDialog(false); };
+            perfBtn.Click += delegate
+            {
+                try { OpenPerfDialog(false); }
+                catch (Exception e) { MessageBox.Show(this, e.Message, "Opciones de Minecraft"); }
+            };
 
             // Fila de los 5 botones rápidos de memoria RAM (4, 6, 8, 10 y 12 GB)
             string[] memLabels = { "4 GB", "6 GB", "8 GB", "10 GB", "12 GB" };

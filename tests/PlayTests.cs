@@ -62,7 +62,7 @@ namespace Garlebex.Tests
             });
             Assert.Equal(new[] { "-d \"" + prism + "\" -l \"cobblemon-garlebex\"", "-d \"" + prism + "\" -l \"cobblemon-garlebex\" -o \"AshKetchum\"" }, Launches(root));
             Assert.True(File.Exists(Path.Combine(instance, ".minecraft", "mods", "cobblemon-garlebex-gate-1.0.jar")));
-            Assert.Contains("\"net.fabricmc.fabric-loader\"", File.ReadAllText(Path.Combine(instance, "mmc-pack.json")));
+            Assert.Contains("{\"uid\":\"net.fabricmc.fabric-loader\",\"version\":\"0.16.5\"}", File.ReadAllText(Path.Combine(instance, "mmc-pack.json")));
             Assert.Contains("MaxMemAlloc=6144", File.ReadAllText(Path.Combine(instance, "instance.cfg")));
             Assert.Contains("lang:es_mx", File.ReadAllText(Path.Combine(instance, ".minecraft", "options.txt")));
         }
