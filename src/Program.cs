@@ -343,7 +343,7 @@ namespace Garlebex
             // Escudo y títulos
             Theme.DrawPokeballCrest(g, new Rectangle(38, 36, 60, 60));
 
-            using (Font fontMergeStamp = new Font("Segoe UI", 8.4F, FontStyle.Bold))
+            using (Font fontLabel = new Font("Segoe UI", 8.4F, FontStyle.Bold))
             using (Font fontTitle = new Font("Segoe UI", 24F, FontStyle.Bold))
             using (Font fontSec = new Font("Segoe UI", 9F, FontStyle.Bold))
             using (Font fontItem = new Font("Segoe UI", 9.5F))
@@ -364,7 +364,7 @@ namespace Garlebex
                 Color pillBorder = (serverPillLive && !serverPillOnline) ? Color.FromArgb(217, 155, 38) : Color.FromArgb(46, 170, 124);
                 Color pillTextColor = (serverPillLive && !serverPillOnline) ? Color.FromArgb(253, 210, 110) : Color.FromArgb(110, 231, 183);
 
-                Theme.DrawPill(g, new Rectangle(114, 86, 260, 24), pillBg, pillBorder, serverPillText, pillTextColor, fontMergeStamp);
+                Theme.DrawPill(g, new Rectangle(114, 86, 260, 24), pillBg, pillBorder, serverPillText, pillTextColor, fontLabel);
 
                 // Tarjetas glass de cuenta, memoria y estado (alineadas a la web)
                 Rectangle cardAccount = new Rectangle(38, 186, 368, 152);
@@ -406,7 +406,7 @@ namespace Garlebex
                 {
                     Theme.DrawRoundRect(g, nickBorder, nickField, 7);
                 }
-                g.DrawString("NICK:", fontMergeStamp, clrMutedText, 66, 267);
+                g.DrawString("NICK:", fontLabel, clrMutedText, 66, 267);
 
                 g.DrawString("MEMORIA Y MINECRAFT", fontSec, clrGold, 440, 198);
 
@@ -457,7 +457,7 @@ namespace Garlebex
             RenderTheme(e.Graphics);
         }
 
-        private string EnginePath()
+        private string PrismPath()
         {
             return Path.GetFullPath(Path.Combine(root, settings.prism_path));
         }
@@ -465,7 +465,7 @@ namespace Garlebex
         // Directorio donde descomprimimos PrismLauncher
         private string PrismRoot()
         {
-            return Path.GetDirectoryName(EnginePath());
+            return Path.GetDirectoryName(PrismPath());
         }
 
         private string InstanceRoot()
@@ -525,7 +525,7 @@ namespace Garlebex
 
         private void Launch(string extra)
         {
-            string exe = EnginePath();
+            string exe = PrismPath();
             if (!File.Exists(exe))
             {
                 throw new Exception("Falta el motor de inicio interno. Revisá la instalación del cliente.");
