@@ -8,12 +8,9 @@ using System.IO;
 using System.Management;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.Net.Http;
 
 namespace Garlebex
 {
@@ -581,8 +578,7 @@ namespace Garlebex
                     }
 
                     Uri source = Engine.Source(settings.manifest_url, root);
-                    Action<string, int> statusAction = delegate(string message, int percent) { SetStatus(message, percent); };
-                    Release release = await Engine.Sync(source, game, statusAction);
+                    Release release = await Engine.Sync(source, game, SetStatus);
 
                     PerfPrefs prefs = Engine.LoadPerf(game);
                     // On the first run the dialog must be shown before launching. Prefs are
