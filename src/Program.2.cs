@@ -12,8 +12,8 @@ public static class Program {
     string root=AppDomain.CurrentDomain.BaseDirectory;
     Directory.CreateDirectory(Path.Combine(root,"logs"));
     try{
-      string settings=Path.Combine(root,"launcher-settings.json");
-      Settings settingsValue=File.Exists(settings)?Engine.Json.Deserialize<Settings>(File.ReadAllText(settings)):new Settings();
+      string settingsPath=Path.Combine(root,"launcher-settings.json");
+      Settings settings=File.Exists(settingsPath)?Engine.Json.Deserialize<Settings>(File.ReadAllText(settingsPath)):new Settings();
       if(args.Length>0&&args[0]=="--sync") {
         if(args.Length!=3) throw new Exception("Uso: --sync <manifest> <directorio-test>");
         Uri source=Engine.Source(args[1],root); string test=Path.GetFullPath(args[2]);
@@ -26,7 +26,7 @@ public static class Program {
       // folder block each other; a second copy exits with 0.
       bool first; using(Mutex one=new Mutex(true,"Local\\CobblemonGarlebex-"+root.GetHashCode().ToString("X"),out first)) {
         if(!first) return 0;
-        var form=new Window(root,settingsValue);
+        var form=new Window(root,settings);
         if(args.Length>=2&&args[0]=="--preview") {
           // Reading Handle forces the window handle to be created, so the form and its controls
           // lay out and can paint although the form is never shown.
