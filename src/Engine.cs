@@ -77,7 +77,7 @@ public static class Engine {
     var modsDir = Path.Combine(gameRoot, "mods");
     // Any jar in mods that is neither in the release nor queued for removal stops the update
     // before anything is moved.
-    if (Directory.Exists(modsDir)) { foreach (var managed in Directory.GetFiles(modsDir, "*.jar")) { var rel = "mods/" + Path.GetFileName(managed); if (!newer.Contains(rel) && !remove.Contains(rel)) throw new Exception("Hay un mod ajeno al pack: " + Path.GetFileName(managed) + ". Movelo fuera de esta instancia para continuar."); } }
+    if (Directory.Exists(modsDir)) { foreach (var jar in Directory.GetFiles(modsDir, "*.jar")) { var rel = "mods/" + Path.GetFileName(jar); if (!newer.Contains(rel) && !remove.Contains(rel)) throw new Exception("Hay un mod ajeno al pack: " + Path.GetFileName(jar) + ". Movelo fuera de esta instancia para continuar."); } }
     // Old files are moved, not deleted, into the stage's rollback folder. This lets the catch
     // block put them back.
     var rollback = Path.Combine(stage, "rollback"); var moved = new List<string>(); var installed = new List<string>(); try { foreach (var rel in remove) { var old = Full(gameRoot, rel); if (File.Exists(old)) { var bak = Full(rollback, rel); Directory.CreateDirectory(Path.GetDirectoryName(bak)); File.Move(old, bak); moved.Add(rel); } }
@@ -286,10 +286,10 @@ public static class Engine {
   // The memory amount uses the same range and fallback as NormalizePrefs.
   if (memoryMb < 2048 || memoryMb > 32768) memoryMb = 8192;
   var path = Path.Combine(instanceRoot, "instance.cfg");
-  string old = "", oldArgs = "";
-  if (File.Exists(path)) foreach (var raw in File.ReadAllLines(path, Encoding.UTF8)) { var line = raw.TrimStart('\uFEFF'); if (line.StartsWith("OverrideJavaArgs=", StringComparison.Ordinal)) old = line.Substring("OverrideJavaArgs=".Length).Trim(); else if (line.StartsWith("JvmArgs=", StringComparison.Ordinal)) oldArgs = line.Substring("JvmArgs=".Length).Trim(); }
+  string oldOverride = "", oldArgs = "";
+  if (File.Exists(path)) foreach (var raw in File.ReadAllLines(path, Encoding.UTF8)) { var line = raw.TrimStart('\uFEFF'); if (line.StartsWith("OverrideJavaArgs=", StringComparison.Ordinal)) oldOverride = line.Substring("OverrideJavaArgs=".Length).Trim(); else if (line.StartsWith("JvmArgs=", StringComparison.Ordinal)) oldArgs = line.Substring("JvmArgs=".Length).Trim(); }
   // Custom JVM args are kept only when the override is on and the args are not empty.
-  bool keepCustomArgs = string.Equals(old, "true", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(oldArgs);
+  bool keepCustomArgs = string.Equals(oldOverride, "true", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(oldArgs);
   // MinMemAlloc is half of the maximum, capped at 2048. For example, 3072 gives 1536 and 8192
   // gives 2048.
   var defaults = new Dictionary<string, string> { {"OverrideMemory","true"},{"MinMemAlloc",Math.Min(2048, memoryMb / 2).ToString()},{"MaxMemAlloc",memoryMb.ToString()},{"OverrideJavaArgs","true"},{"JvmArgs","-XX:+UseZGC -XX:+ZGenerational"} };

@@ -321,9 +321,9 @@ namespace Garlebex
             else
             {
                 // Fallback provisional: gradiente dinámico que imita el empaque Kanto
-                using (LinearGradientBrush dz = new LinearGradientBrush(new Rectangle(0, 0, 880, 300), Color.FromArgb(24, 28, 54), Theme.BgDeep, 90F))
+                using (LinearGradientBrush backdrop = new LinearGradientBrush(new Rectangle(0, 0, 880, 300), Color.FromArgb(24, 28, 54), Theme.BgDeep, 90F))
                 {
-                    g.FillRectangle(dz, 0, 0, 880, 300);
+                    g.FillRectangle(backdrop, 0, 0, 880, 300);
                 }
             }
 
